@@ -207,10 +207,9 @@ int RegSetValueEx(void *hKey, const char *lpValueName, int Res1, int dwType, con
 
 int RegDeleteKey(void *hKey, const char *lpSubKey)
 {
-    int created = 0;
     node *n = key_of(hKey);
     if (!n) return ERROR_INVALID_HANDLE;
-    n = walk(n, lpSubKey, 0, &created);
+    n = walk(n, lpSubKey, 0, NULL);
     if (!n) return ERROR_FILE_NOT_FOUND;
     if (!n->parent) return ERROR_ACCESS_DENIED;
     node **link = &n->parent->child;

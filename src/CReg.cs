@@ -357,7 +357,7 @@ public class CReg
             nError = RegQueryValueEx(hkeyCurrent, strValueName, 0, ref i32Type, str, ref iSizeRet);
             if (nError != 0)
             {
-
+                RegCloseKey(hkeyCurrent);
                 return false;
             }
 
@@ -405,6 +405,7 @@ public class CReg
 
             if (nError != 0)
             {
+                RegCloseKey(hkeyCurrent);
                 return false;
             }
 
@@ -460,13 +461,14 @@ public class CReg
                 return false;
             }
 
-            // The byte count is two bytes per UTF-16 character plus one. For "COM2:" (5
-            // characters) that is 11. A null strValue throws at .Length before anything is
-            // written.
-            nError = RegSetValueEx(hkeyCurrent, strValueName, 0, REGTYPE.REG_SZ, strValue, (strValue.Length * 2) + 1);
+            // The byte count is two bytes per UTF-16 character, the terminator included. For
+            // "COM2:" (5 characters) that is 12. A null strValue throws at .Length before anything
+            // is written.
+            nError = RegSetValueEx(hkeyCurrent, strValueName, 0, REGTYPE.REG_SZ, strValue, (strValue.Length + 1) * 2);
 
             if (nError != 0)
             {
+                RegCloseKey(hkeyCurrent);
                 return false;
             }
 
@@ -508,6 +510,7 @@ public class CReg
 
             if (nError != 0)
             {
+                RegCloseKey(hkeyCurrent);
                 return false;
             }
 

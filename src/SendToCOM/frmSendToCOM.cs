@@ -122,11 +122,11 @@ namespace SendToCOM
 
 			if( strCOMPort.IndexOf( "COM" ) >= 0 )
 			{
-				// Takes the single character at index 3. "COM2:" gives 2, which selects list index
-				// 1.
-				iCOMPort = Convert.ToInt32( strCOMPort.Substring( 3, 1 ) );
+				// Takes the number after index 3, up to the colon. "COM2:" gives 2, which selects
+				// list index 1; a port that is not in the list selects the last entry, "4".
+				int.TryParse( strCOMPort.Substring( 3 ).TrimEnd( ':' ), out iCOMPort );
 
-				cmbPort.SelectedIndex = iCOMPort - 1;
+				cmbPort.SelectedIndex = ( iCOMPort >= 1 && iCOMPort <= cmbPort.Items.Count ) ? iCOMPort - 1 : 3;
 			}
 			else
 			{
@@ -138,15 +138,23 @@ namespace SendToCOM
 		#region COM-Status
 		private void btOpenCOM_Click(object sender, System.EventArgs e)
 		{
-			// Text that is empty or not a number throws FormatException here.
-			int iCOMPort = Convert.ToInt32( cmbPort.Text );
+			// Text that is empty or not a number changes nothing.
+			int iCOMPort;
+			if( !int.TryParse( cmbPort.Text, out iCOMPort ) )
+			{
+				return;
+			}
 			string strCOMPort = "COM" + iCOMPort + ":";
 
 			System.Windows.Forms.MessageBox.Show( strCOMPort );
-			CReg.UtilRegistry.SetValue(
+			if( !CReg.UtilRegistry.SetValue(
 				@"HARDWARE\DEVICEMAP\TOUCH",
 				"ComPort",
-				strCOMPort );
+				strCOMPort ) )
+			{
+				MessageBox.Show( "COM Port not changed!", "Warning !" );
+				return;
+			}
 
 			DialogResult res = MessageBox.Show( "COM Port Changed!", "Warning !", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1 );
 

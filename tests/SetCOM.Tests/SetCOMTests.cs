@@ -25,6 +25,10 @@ namespace SetCOM.Tests
         {
             CReg.UtilRegistry.SetValue(Touch, "ComPort", "COM2:");
             Assert.Equal("2", ShownPort());
+            CReg.UtilRegistry.SetValue(Touch, "ComPort", "COM5:");
+            Assert.Equal("4", ShownPort());
+            CReg.UtilRegistry.SetValue(Touch, "ComPort", "COM10:");
+            Assert.Equal("4", ShownPort());
 
             CReg.UtilRegistry.DeleteKey(Touch);
             Assert.Equal("4", ShownPort());
@@ -54,6 +58,23 @@ namespace SetCOM.Tests
             Assert.True(CReg.UtilRegistry.GetValue(Touch, "ComPort", ref port));
             Assert.Equal("COM3:", port);
             Assert.Equal(flushed, File.ReadAllText(RegistryFile).Contains("COM3:"));
+        }
+
+        [Fact]
+        public void SetLeavesPortWhenTextIsNoNumber()
+        {
+            CReg.UtilRegistry.SetValue(Touch, "ComPort", "COM1:");
+
+            using (var form = new frmSendToCOM())
+            {
+                form.Show();
+                form.Controls.Find("cmbPort", true)[0].Text = "x";
+                ((Button)form.Controls.Find("btOpenCOM", true)[0]).PerformClick();
+            }
+
+            string port = "";
+            Assert.True(CReg.UtilRegistry.GetValue(Touch, "ComPort", ref port));
+            Assert.Equal("COM1:", port);
         }
 
         [Fact]

@@ -339,7 +339,7 @@ public class CReg
                     string.Empty,
                     0,
                     0,
-                    (IntPtr)0,
+                    IntPtr.Zero,
                     ref hkeyCurrent,
                     ref regdispResult
                 );
@@ -386,7 +386,7 @@ public class CReg
                     string.Empty,
                     0,
                     0,
-                    (IntPtr)0,
+                    IntPtr.Zero,
                     ref hkeyCurrent,
                     ref regdispResult
                 );
@@ -450,7 +450,7 @@ public class CReg
                     string.Empty,
                     0,
                     0,
-                    (IntPtr)0,
+                    IntPtr.Zero,
                     ref hkeyCurrent,
                     ref regdispResult
                 );
@@ -493,7 +493,7 @@ public class CReg
                   string.Empty,
                   0,
                   0,
-                  (IntPtr)0,
+                  IntPtr.Zero,
                   ref hkeyCurrent,
                   ref regdispResult
               );

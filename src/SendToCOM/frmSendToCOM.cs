@@ -8,7 +8,7 @@ namespace SendToCOM
 	{
 		private System.Windows.Forms.ComboBox cmbPort;
 		private System.Windows.Forms.Label labPort;
-		private System.Windows.Forms.Button btOpenCOM;
+		private System.Windows.Forms.Button btSetCOM;
 		private System.Windows.Forms.Panel pnlCOMStatus;
 		private System.ComponentModel.IContainer components = null;
 
@@ -33,7 +33,7 @@ namespace SendToCOM
 		{
 			this.cmbPort = new System.Windows.Forms.ComboBox();
 			this.labPort = new System.Windows.Forms.Label();
-			this.btOpenCOM = new System.Windows.Forms.Button();
+			this.btSetCOM = new System.Windows.Forms.Button();
 			this.pnlCOMStatus = new System.Windows.Forms.Panel();
 			this.pnlCOMStatus.SuspendLayout();
 			this.SuspendLayout();
@@ -59,19 +59,19 @@ namespace SendToCOM
 			this.labPort.Text = "COM Port";
 			this.labPort.TextAlign = System.Drawing.ContentAlignment.TopCenter;
 			// 
-			// btOpenCOM
+			// btSetCOM
 			// 
-			this.btOpenCOM.Font = new System.Drawing.Font("Arial", 8F, System.Drawing.FontStyle.Regular);
-			this.btOpenCOM.Location = new System.Drawing.Point(121, 31);
-			this.btOpenCOM.Name = "btOpenCOM";
-			this.btOpenCOM.Size = new System.Drawing.Size(78, 23);
-			this.btOpenCOM.TabIndex = 38;
-			this.btOpenCOM.Text = "Set";
-			this.btOpenCOM.Click += new System.EventHandler(this.btOpenCOM_Click);
+			this.btSetCOM.Font = new System.Drawing.Font("Arial", 8F, System.Drawing.FontStyle.Regular);
+			this.btSetCOM.Location = new System.Drawing.Point(121, 31);
+			this.btSetCOM.Name = "btSetCOM";
+			this.btSetCOM.Size = new System.Drawing.Size(78, 23);
+			this.btSetCOM.TabIndex = 38;
+			this.btSetCOM.Text = "Set";
+			this.btSetCOM.Click += new System.EventHandler(this.btSetCOM_Click);
 			// 
 			// pnlCOMStatus
 			// 
-			this.pnlCOMStatus.Controls.Add(this.btOpenCOM);
+			this.pnlCOMStatus.Controls.Add(this.btSetCOM);
 			this.pnlCOMStatus.Controls.Add(this.labPort);
 			this.pnlCOMStatus.Controls.Add(this.cmbPort);
 			this.pnlCOMStatus.Location = new System.Drawing.Point(3, 0);
@@ -136,7 +136,7 @@ namespace SendToCOM
 		}
 
 		#region COM-Status
-		private void btOpenCOM_Click(object sender, System.EventArgs e)
+		private void btSetCOM_Click(object sender, System.EventArgs e)
 		{
 			// Text that is empty or not a number changes nothing.
 			int iCOMPort;

@@ -50,7 +50,7 @@ namespace SetCOM.Tests
                 var answers = new Queue<string>(new[] { "OK", answer });
                 timer.Tick += (sender, e) => Answer(answers);
                 timer.Start();
-                ((Button)form.Controls.Find("btOpenCOM", true)[0]).PerformClick();
+                ((Button)form.Controls.Find("btSetCOM", true)[0]).PerformClick();
                 Assert.Empty(answers);
             }
 
@@ -69,7 +69,7 @@ namespace SetCOM.Tests
             {
                 form.Show();
                 form.Controls.Find("cmbPort", true)[0].Text = "x";
-                ((Button)form.Controls.Find("btOpenCOM", true)[0]).PerformClick();
+                ((Button)form.Controls.Find("btSetCOM", true)[0]).PerformClick();
             }
 
             string port = "";
